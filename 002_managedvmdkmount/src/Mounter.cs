@@ -1,0 +1,89 @@
+/*
+ * Wraps a native vmdk_mount.Mounter pointer and passes it to the CloseDiskSet, volume_count and
+ * UnmountAll exports of libvmdk_mount.dll. Cleanup runs through Dispose(bool). Dispose(true) hands
+ * the pointer to Mounter_delete, and the other branch hands it to Mounter_free in
+ * libmount_library_wrapper.dll. Both branches clear mounter_, so the pointer is released at most
+ * once.
+ */
+using System;
+using System.Runtime.InteropServices;
+
+namespace managed_vmdk_mount {
+public unsafe class Mounter : IDisposable {
+  /// <summary>
+  /// Native handle given to every export; null after either release path has run.
+  /// </summary>
+  vmdk_mount.Mounter* mounter_;
+
+  private void DestroyMounter() {
+    FreeMounter();
+  }
+
+  [DllImport("libvmdk_mount.dll", EntryPoint = "CloseDiskSet")]
+  [return: MarshalAs(UnmanagedType.U1)]
+  private extern static bool _CloseDiskSet(vmdk_mount.Mounter* r_);
+  /// <summary>
+  /// The native result is read as one byte instead of the default four-byte Win32 BOOL.
+  /// </summary>
+  [return: MarshalAs(UnmanagedType.U1)]
+  public bool CloseDiskSet() {
+    return _CloseDiskSet(mounter_);
+  }
+
+  [DllImport("libvmdk_mount.dll", EntryPoint = "volume_count")]
+  private extern static UInt64 _volume_count(vmdk_mount.Mounter* r_);
+  public UInt64 volume_count() {
+    return _volume_count(mounter_);
+  }
+
+  [DllImport("libvmdk_mount.dll", EntryPoint = "UnmountAll")]
+  [return: MarshalAs(UnmanagedType.U1)]
+  private extern static bool _UnmountAll(vmdk_mount.Mounter* r_);
+  [return: MarshalAs(UnmanagedType.U1)]
+  public bool UnmountAll() {
+    return _UnmountAll(mounter_);
+  }
+
+  private void FinalizeMounter() {
+    FreeMounter();
+  }
+
+  [DllImport("libmount_library_wrapper.dll", EntryPoint = "Mounter_free")]
+  private extern static void Mounter_free(vmdk_mount.Mounter* w);
+
+  private void FreeMounter() {
+  vmdk_mount.Mounter* pValue = mounter_;
+  if (pValue != null) {
+    Mounter_free(pValue);
+    mounter_ = null;
+  }
+}
+
+
+  [DllImport("libmount_library_wrapper.dll", EntryPoint = "Mounter_delete")]
+  private extern static void Mounter_delete(vmdk_mount.Mounter* w);
+
+  private void _static_Dispose() {
+  vmdk_mount.Mounter* pValue = mounter_;
+  if (pValue != null) {
+    Mounter_delete(pValue);
+    mounter_ = null;
+  }
+}
+
+protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool okay) {
+  if (okay) {
+    _static_Dispose();
+  } else {
+    FinalizeMounter();
+  }
+}
+
+  public void Dispose() {
+    Dispose(true);
+    // Finalization is suppressed after the explicit release, so the runtime does no further
+    // cleanup for this object.
+    GC.SuppressFinalize(this);
+  }
+}
+}

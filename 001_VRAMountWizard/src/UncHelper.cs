@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using managed_vmdk_mount;
 using VRAMountWizard.ConfigHelpers;
@@ -26,6 +27,9 @@ namespace VRAMountWizard
 
         private const string PATH_REPLACE_OLD = @"\SHARE\";
         private const string PATH_REPLACE_NEW = @"\MOUNT\";
+
+        private const int RESOURCETYPE_DISK = 1;
+        private const int NO_ERROR = 0;
 
         private static List<string> drivePathes = new List<string> { @"C:\", @"D:\", @"E:\", @"F:\", @"G:\", @"H:\", @"I:\", @"K:\", @"L:\", @"M:\", @"N:\", @"O:\", @"P:\", @"Q:\", @"R:\", @"S:\", @"T:\", @"V:\", @"W:\", @"X:\", @"Y:\", @"Z:\" };
         private static string uncPath;
@@ -53,6 +57,22 @@ namespace VRAMountWizard
         public static string Username { get; set; }
         public static string Pass { get; set; }
         public static VmInfo VmInfo { get; set; }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private class NetResource
+        {
+            public int Scope;
+            public int Type;
+            public int DisplayType;
+            public int Usage;
+            public string LocalName;
+            public string RemoteName;
+            public string Comment;
+            public string Provider;
+        }
+
+        [DllImport("mpr.dll")]
+        private static extern int WNetAddConnection2(NetResource netResource, string password, string username, int flags);
 
         /// <summary>
         /// Get list of available drives
@@ -150,6 +170,28 @@ namespace VRAMountWizard
             }
 
             return bindsS;
+        }
+
+        /// <summary>
+        /// Connect to shared folder with config using user credentials
+        /// </summary>
+        /// <returns>Status</returns>
+        public static int Connect()
+        {
+            NetResource share = new NetResource
+            {
+                Type = RESOURCETYPE_DISK,
+                RemoteName = ConfigPath.Substring(0, ConfigPath.LastIndexOf("\\"))
+            };
+
+            if (WNetAddConnection2(share, Pass, Username, 0) == NO_ERROR)
+            {
+                return RES_SUCCESS;
+            }
+            else
+            {
+                return RES_ERR_CON_FAILED;
+            }
         }
 
         /// <summary>

@@ -10,6 +10,17 @@ namespace managed_vmdk_mount {
 public unsafe class MountLibrary : IDisposable {
   vmdk_mount.MountLibrary* mount_library_;
 
+  [DllImport("libmount_library_wrapper.dll", EntryPoint = "MountLibrary_new")]
+  private extern static vmdk_mount.MountLibrary* MountLibrary_new();
+
+  public MountLibrary() {
+    mount_library_ = MountLibrary_new();
+  }
+
+  ~MountLibrary() {
+    Dispose(false);
+  }
+
   private void DestroyMountLibrary() {
     FreeMountLibrary();
   }

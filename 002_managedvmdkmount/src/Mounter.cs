@@ -1,11 +1,13 @@
 /*
- * Wraps a native vmdk_mount.Mounter pointer and passes it to the CloseDiskSet, volume_count and
- * UnmountAll exports of libvmdk_mount.dll. Cleanup runs through Dispose(bool). Dispose(true) hands
+ * Wraps a native vmdk_mount.Mounter pointer and passes it to the Connect, OpenDiskSet, Mount,
+ * CloseDiskSet, volume_count and UnmountAll exports of libvmdk_mount.dll. Cleanup runs through Dispose(bool). Dispose(true) hands
  * the pointer to Mounter_delete, and the other branch hands it to Mounter_free in
  * libmount_library_wrapper.dll. Both branches clear mounter_, so the pointer is released at most
  * once.
  */
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 
 namespace managed_vmdk_mount {
@@ -15,8 +17,52 @@ public unsafe class Mounter : IDisposable {
   /// </summary>
   vmdk_mount.Mounter* mounter_;
 
+  [DllImport("libmount_library_wrapper.dll", EntryPoint = "Mounter_new")]
+  private extern static vmdk_mount.Mounter* Mounter_new();
+
+  public Mounter() {
+    mounter_ = Mounter_new();
+  }
+
+  ~Mounter() {
+    Dispose(false);
+  }
+
   private void DestroyMounter() {
     FreeMounter();
+  }
+
+  [DllImport("libvmdk_mount.dll", EntryPoint = "Connect")]
+  [return: MarshalAs(UnmanagedType.U1)]
+  private extern static bool _Connect(vmdk_mount.Mounter* r_);
+  /// <summary>
+  /// Connects to the kernel-mode driver; false when it can't be reached.
+  /// </summary>
+  [return: MarshalAs(UnmanagedType.U1)]
+  public bool Connect() {
+    return _Connect(mounter_);
+  }
+
+  [DllImport("libvmdk_mount.dll", EntryPoint = "OpenDiskSet")]
+  [return: MarshalAs(UnmanagedType.U1)]
+  private extern static bool _OpenDiskSet(vmdk_mount.Mounter* r_, string[] vmdks, int count);
+  /// <summary>
+  /// Opens the VM's vmdk descriptors as one disk set.
+  /// </summary>
+  [return: MarshalAs(UnmanagedType.U1)]
+  public bool OpenDiskSet(List<string> vmdks) {
+    return _OpenDiskSet(mounter_, vmdks.ToArray(), vmdks.Count);
+  }
+
+  [DllImport("libvmdk_mount.dll", EntryPoint = "Mount")]
+  [return: MarshalAs(UnmanagedType.U1)]
+  private extern static bool _Mount(vmdk_mount.Mounter* r_, string[] drives, UInt64[] volumes, int count);
+  /// <summary>
+  /// Mounts each volume of the open disk set, given by its 0-based index, on its drive ("E:").
+  /// </summary>
+  [return: MarshalAs(UnmanagedType.U1)]
+  public bool Mount(Dictionary<string, UInt64> mount_points) {
+    return _Mount(mounter_, mount_points.Keys.ToArray(), mount_points.Values.ToArray(), mount_points.Count);
   }
 
   [DllImport("libvmdk_mount.dll", EntryPoint = "CloseDiskSet")]

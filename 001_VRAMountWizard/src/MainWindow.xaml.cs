@@ -97,6 +97,7 @@ namespace VRAMountWizard
             grdBindings.Children.Clear();
             grdBindings.RowDefinitions.Clear();
 
+            List<string> drives = UncHelper.GetDrives();
             int row = 0;
             foreach (string partition in partitions)
             {
@@ -106,7 +107,7 @@ namespace VRAMountWizard
                 {
                     Width = 70,
                     Margin = new Thickness(0, 2, 0, 2),
-                    ItemsSource = UncHelper.GetDrives(),
+                    ItemsSource = drives,
                     Tag = partition
                 };
                 grdBindings.Children.Add(cmbDrive);

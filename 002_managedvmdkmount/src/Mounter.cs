@@ -1,6 +1,7 @@
 /*
  * Wraps a native vmdk_mount.Mounter pointer and passes it to the Connect, OpenDiskSet, Mount,
- * CloseDiskSet, volume_count and UnmountAll exports of libvmdk_mount.dll. Cleanup runs through Dispose(bool). Dispose(true) hands
+ * CloseDiskSet, volume_count and UnmountAll exports of libvmdk_mount.dll. Cleanup runs through
+ * Dispose(bool). Dispose(true) hands
  * the pointer to Mounter_delete, and the other branch hands it to Mounter_free in
  * libmount_library_wrapper.dll. Both branches clear mounter_, so the pointer is released at most
  * once.

@@ -93,6 +93,12 @@ namespace VRAMountWizard
                     e.Cancel = true;
                 }
             }
+
+            // Stop watching once the window closes, so no later event closes it again
+            if (!e.Cancel && watcher != null)
+            {
+                watcher.Dispose();
+            }
         }
     }
 }

@@ -22,48 +22,48 @@ typedef struct {
 
 /* libmount_library_wrapper.dll */
 MountLibrary *MountLibrary_new(void) { return calloc(1, sizeof(MountLibrary)); }
-void MountLibrary_free(MountLibrary *w) { free(w); }
-bool UnmountAll(Mounter *r);
+void MountLibrary_free(MountLibrary *library) { free(library); }
+bool UnmountAll(Mounter *mounter);
 Mounter *Mounter_new(void) {
   Mounter *m = calloc(1, sizeof(Mounter));
   UnmountAll(m);
   return m;
 }
-void Mounter_free(Mounter *w) { free(w); }
-void Mounter_delete(Mounter *w) { free(w); }
+void Mounter_free(Mounter *mounter) { free(mounter); }
+void Mounter_delete(Mounter *mounter) { free(mounter); }
 
 /* libvmdk_mount.dll */
-void Load(MountLibrary *r) { r->loaded = true; }
-void Unload(MountLibrary *r) { r->loaded = false; }
-bool Connect(Mounter *r) { return r->connected = true; }
+void Load(MountLibrary *library) { library->loaded = true; }
+void Unload(MountLibrary *library) { library->loaded = false; }
+bool Connect(Mounter *mounter) { return mounter->connected = true; }
 
-bool OpenDiskSet(Mounter *r, const char **vmdks, int count) {
+bool OpenDiskSet(Mounter *mounter, const char **vmdks, int count) {
   for (int i = 0; i < count; i++) {
     FILE *f = fopen(vmdks[i], "rb");
     if (f == NULL) return false;
     fclose(f);
   }
-  r->volumes = count;
+  mounter->volumes = count;
   return true;
 }
 
-uint64_t volume_count(Mounter *r) { return r->volumes; }
+uint64_t volume_count(Mounter *mounter) { return mounter->volumes; }
 
-bool Mount(Mounter *r, const char **drives, const uint64_t *volumes, int count) {
+bool Mount(Mounter *mounter, const char **drives, const uint64_t *volumes, int count) {
   for (int i = 0; i < count; i++) {
-    if (volumes[i] >= r->volumes) return false;
+    if (volumes[i] >= mounter->volumes) return false;
   }
-  for (int i = 0; i < count; i++) r->drive_volume[toupper((unsigned char)drives[i][0]) - 'A'] = volumes[i];
+  for (int i = 0; i < count; i++) mounter->drive_volume[toupper((unsigned char)drives[i][0]) - 'A'] = volumes[i];
   return true;
 }
 
-bool UnmountAll(Mounter *r) {
-  for (int i = 0; i < 26; i++) r->drive_volume[i] = -1;
+bool UnmountAll(Mounter *mounter) {
+  for (int i = 0; i < 26; i++) mounter->drive_volume[i] = -1;
   return true;
 }
 
-bool CloseDiskSet(Mounter *r) {
-  UnmountAll(r);
-  r->volumes = 0;
+bool CloseDiskSet(Mounter *mounter) {
+  UnmountAll(mounter);
+  mounter->volumes = 0;
   return true;
 }

@@ -26,7 +26,7 @@ public unsafe class MountLibrary : IDisposable {
   }
 
   [DllImport("libvmdk_mount.dll", EntryPoint = "Load")]
-  private extern static void _Load(vmdk_mount.MountLibrary* r_);
+  private extern static void _Load(vmdk_mount.MountLibrary* mount_library);
   /// <summary>
   /// The native Load returns void, so no success or failure reaches the caller.
   /// </summary>
@@ -35,7 +35,7 @@ public unsafe class MountLibrary : IDisposable {
   }
 
   [DllImport("libvmdk_mount.dll", EntryPoint = "Unload")]
-  private extern static void _Unload(vmdk_mount.MountLibrary* r_);
+  private extern static void _Unload(vmdk_mount.MountLibrary* mount_library);
   public void Unload() {
     _Unload(mount_library_);
   }
@@ -45,12 +45,11 @@ public unsafe class MountLibrary : IDisposable {
   }
 
   [DllImport("libmount_library_wrapper.dll", EntryPoint = "MountLibrary_free")]
-  private extern static void MountLibrary_free(vmdk_mount.MountLibrary* w);
+  private extern static void MountLibrary_free(vmdk_mount.MountLibrary* mount_library);
 
   private void FreeMountLibrary() {
-  vmdk_mount.MountLibrary* pValue = mount_library_;
-  if (pValue != null) {
-    MountLibrary_free(pValue);
+  if (mount_library_ != null) {
+    MountLibrary_free(mount_library_);
     mount_library_ = null;
   }
 }
@@ -58,17 +57,16 @@ public unsafe class MountLibrary : IDisposable {
   /// <summary>
   /// Same steps as FreeMountLibrary, so disposing and finalizing release the pointer the same way.
   /// </summary>
-  private void _static_Dispose() {
-  vmdk_mount.MountLibrary* pValue = mount_library_;
-  if (pValue != null) {
-    MountLibrary_free(pValue);
+  private void DisposeMountLibrary() {
+  if (mount_library_ != null) {
+    MountLibrary_free(mount_library_);
     mount_library_ = null;
   }
 }
 
-protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool okay) {
-  if (okay) {
-    _static_Dispose();
+protected virtual void Dispose(bool disposing) {
+  if (disposing) {
+    DisposeMountLibrary();
   } else {
     FinalizeMountLibrary();
   }

@@ -35,7 +35,7 @@ public unsafe class Mounter : IDisposable {
 
   [DllImport("libvmdk_mount.dll", EntryPoint = "Connect")]
   [return: MarshalAs(UnmanagedType.U1)]
-  private extern static bool _Connect(vmdk_mount.Mounter* r_);
+  private extern static bool _Connect(vmdk_mount.Mounter* mounter);
   /// <summary>
   /// Connects to the kernel-mode driver; false when it can't be reached.
   /// </summary>
@@ -46,7 +46,7 @@ public unsafe class Mounter : IDisposable {
 
   [DllImport("libvmdk_mount.dll", EntryPoint = "OpenDiskSet")]
   [return: MarshalAs(UnmanagedType.U1)]
-  private extern static bool _OpenDiskSet(vmdk_mount.Mounter* r_, string[] vmdks, int count);
+  private extern static bool _OpenDiskSet(vmdk_mount.Mounter* mounter, string[] vmdks, int count);
   /// <summary>
   /// Opens the VM's vmdk descriptors as one disk set.
   /// </summary>
@@ -57,7 +57,7 @@ public unsafe class Mounter : IDisposable {
 
   [DllImport("libvmdk_mount.dll", EntryPoint = "Mount")]
   [return: MarshalAs(UnmanagedType.U1)]
-  private extern static bool _Mount(vmdk_mount.Mounter* r_, string[] drives, UInt64[] volumes, int count);
+  private extern static bool _Mount(vmdk_mount.Mounter* mounter, string[] drives, UInt64[] volumes, int count);
   /// <summary>
   /// Mounts each volume of the open disk set, given by its 0-based index, on its drive ("E:").
   /// </summary>
@@ -68,7 +68,7 @@ public unsafe class Mounter : IDisposable {
 
   [DllImport("libvmdk_mount.dll", EntryPoint = "CloseDiskSet")]
   [return: MarshalAs(UnmanagedType.U1)]
-  private extern static bool _CloseDiskSet(vmdk_mount.Mounter* r_);
+  private extern static bool _CloseDiskSet(vmdk_mount.Mounter* mounter);
   /// <summary>
   /// The native result is read as one byte instead of the default four-byte Win32 BOOL.
   /// </summary>
@@ -78,14 +78,14 @@ public unsafe class Mounter : IDisposable {
   }
 
   [DllImport("libvmdk_mount.dll", EntryPoint = "volume_count")]
-  private extern static UInt64 _volume_count(vmdk_mount.Mounter* r_);
+  private extern static UInt64 _volume_count(vmdk_mount.Mounter* mounter);
   public UInt64 volume_count() {
     return _volume_count(mounter_);
   }
 
   [DllImport("libvmdk_mount.dll", EntryPoint = "UnmountAll")]
   [return: MarshalAs(UnmanagedType.U1)]
-  private extern static bool _UnmountAll(vmdk_mount.Mounter* r_);
+  private extern static bool _UnmountAll(vmdk_mount.Mounter* mounter);
   [return: MarshalAs(UnmanagedType.U1)]
   public bool UnmountAll() {
     return _UnmountAll(mounter_);
@@ -96,31 +96,29 @@ public unsafe class Mounter : IDisposable {
   }
 
   [DllImport("libmount_library_wrapper.dll", EntryPoint = "Mounter_free")]
-  private extern static void Mounter_free(vmdk_mount.Mounter* w);
+  private extern static void Mounter_free(vmdk_mount.Mounter* mounter);
 
   private void FreeMounter() {
-  vmdk_mount.Mounter* pValue = mounter_;
-  if (pValue != null) {
-    Mounter_free(pValue);
+  if (mounter_ != null) {
+    Mounter_free(mounter_);
     mounter_ = null;
   }
 }
 
 
   [DllImport("libmount_library_wrapper.dll", EntryPoint = "Mounter_delete")]
-  private extern static void Mounter_delete(vmdk_mount.Mounter* w);
+  private extern static void Mounter_delete(vmdk_mount.Mounter* mounter);
 
-  private void _static_Dispose() {
-  vmdk_mount.Mounter* pValue = mounter_;
-  if (pValue != null) {
-    Mounter_delete(pValue);
+  private void DisposeMounter() {
+  if (mounter_ != null) {
+    Mounter_delete(mounter_);
     mounter_ = null;
   }
 }
 
-protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool okay) {
-  if (okay) {
-    _static_Dispose();
+protected virtual void Dispose(bool disposing) {
+  if (disposing) {
+    DisposeMounter();
   } else {
     FinalizeMounter();
   }

@@ -39,7 +39,6 @@ public unsafe class Mounter : IDisposable {
   /// <summary>
   /// Connects to the kernel-mode driver; false when it can't be reached.
   /// </summary>
-  [return: MarshalAs(UnmanagedType.U1)]
   public bool Connect() {
     return _Connect(mounter_);
   }
@@ -50,7 +49,6 @@ public unsafe class Mounter : IDisposable {
   /// <summary>
   /// Opens the VM's vmdk descriptors as one disk set.
   /// </summary>
-  [return: MarshalAs(UnmanagedType.U1)]
   public bool OpenDiskSet(List<string> vmdks) {
     return _OpenDiskSet(mounter_, vmdks.ToArray(), vmdks.Count);
   }
@@ -61,7 +59,6 @@ public unsafe class Mounter : IDisposable {
   /// <summary>
   /// Mounts each volume of the open disk set, given by its 0-based index, on its drive ("E:").
   /// </summary>
-  [return: MarshalAs(UnmanagedType.U1)]
   public bool Mount(Dictionary<string, UInt64> mount_points) {
     return _Mount(mounter_, mount_points.Keys.ToArray(), mount_points.Values.ToArray(), mount_points.Count);
   }
@@ -72,7 +69,6 @@ public unsafe class Mounter : IDisposable {
   /// <summary>
   /// The native result is read as one byte instead of the default four-byte Win32 BOOL.
   /// </summary>
-  [return: MarshalAs(UnmanagedType.U1)]
   public bool CloseDiskSet() {
     return _CloseDiskSet(mounter_);
   }
@@ -86,7 +82,6 @@ public unsafe class Mounter : IDisposable {
   [DllImport("libvmdk_mount.dll", EntryPoint = "UnmountAll")]
   [return: MarshalAs(UnmanagedType.U1)]
   private extern static bool _UnmountAll(vmdk_mount.Mounter* mounter);
-  [return: MarshalAs(UnmanagedType.U1)]
   public bool UnmountAll() {
     return _UnmountAll(mounter_);
   }

@@ -74,7 +74,7 @@ namespace VRAMountWizard.Tests
             Assert.Equal("Nightly", UncHelper.VmInfo.Task);
 
             WriteConfig("2024", VM_PATH);
-            Assert.Equal(UncHelper.RES_ERR_CFG_WROND_FMT, UncHelper.ReadConfigInfo());
+            Assert.Equal(UncHelper.RES_ERR_CFG_WRONG_FMT, UncHelper.ReadConfigInfo());
 
             File.Delete(CONFIG_PATH);
             Assert.Equal(UncHelper.RES_ERR_CFG_NOT_FOUND, UncHelper.ReadConfigInfo());

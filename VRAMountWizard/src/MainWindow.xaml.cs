@@ -79,7 +79,7 @@ namespace VRAMountWizard
                 case UncHelper.RES_ERR_CFG_NOT_FOUND:
                     ShowError(Properties.Resources.err_Config_Not_Found);
                     return;
-                case UncHelper.RES_ERR_CFG_WROND_FMT:
+                case UncHelper.RES_ERR_CFG_WRONG_FMT:
                     ShowError(Properties.Resources.err_Config_Wrong_Format);
                     return;
                 default:

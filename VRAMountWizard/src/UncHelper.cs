@@ -14,7 +14,7 @@ namespace VRAMountWizard
         public const int RES_SUCCESS = 0;
         public const int RES_ERR_NO_VMDKS = 1;
         public const int RES_ERR_CFG_NOT_FOUND = 2;
-        public const int RES_ERR_CFG_WROND_FMT = 3;
+        public const int RES_ERR_CFG_WRONG_FMT = 3;
         public const int RES_ERR_CON_FAILED = 4;
 
         private const string UNC_PATH_PATTERN = @"^\\\\(?:(?:25[0-5]|2[0-4]\d|[01]\d\d|\d?\d)(?(?=\.?\d)\.)){4}\\share\\[A-Z0-9]{12}";
@@ -211,7 +211,7 @@ namespace VRAMountWizard
 
             if (VmInfo == null)
             {
-                return RES_ERR_CFG_WROND_FMT;
+                return RES_ERR_CFG_WRONG_FMT;
             }
 
             return RES_SUCCESS;
